@@ -1,0 +1,41 @@
+using common;
+using K_server.JobQueue;
+using Newtonsoft.Json;
+using System;
+using System.Net;
+
+namespace K_server.handler {
+	class Handler_Kill : Handler_Abstract {
+		override public void handle(MyWebServer server, string cmd, string args, HttpListenerContext client) {
+			string json_s = read_Json(client);
+			Response resp = new Response();
+
+			try {
+				var req = JsonConvert.DeserializeObject<Request_MJ>(json_s);
+				handle_Ex(server, cmd, req, client, resp);
+
+			} catch (Exception ex) {
+				resp.res_ = "EXCEPTION";
+				resp.msg_ = ex.Message;
+			}
+
+			write_Response(resp, server, client);
+
+			K_server.Instance.pump();
+		}
+
+		private void handle_Ex(MyWebServer server, string cmd, Request_MJ req, HttpListenerContext client, Response res) {
+			var user_i = server.users_.find(req.login_);
+			if (user_i == null) {
+				res.res_ = "ERROR";
+				res.msg_ = "user not found";
+
+				return;
+			}
+
+			server.job_.mark_Jobs(user_i, req.password_ == server.admin_password_, req.job_list_, ("kill" == cmd) ? 32u : 64u, 256u);
+
+			res.res_ = "OK";
+		}
+	}
+}
