@@ -8,7 +8,7 @@ namespace K_server
 
     using LZ4;
 
-    using K_server.handler;
+    using global::K_server.handler;
     using common;
 
     internal class MyWebServer {

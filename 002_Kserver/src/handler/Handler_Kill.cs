@@ -1,5 +1,4 @@
 using common;
-using K_server.JobQueue;
 using Newtonsoft.Json;
 using System;
 using System.Net;

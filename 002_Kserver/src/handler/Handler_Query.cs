@@ -48,7 +48,7 @@ namespace K_server.handler {
 				if ("query_k" == cmd) {
 					JobFile f = new JobFile();
 
-					JobQueue.JobQueue.update_Job_Server_Info_(job_i);
+					JobQueue.update_Job_Server_Info_(job_i);
 
 					f.fname_ = job_i.server_k_file_;
 					f.ftime_ = job_i.server_k_utc_time_;

@@ -1,6 +1,4 @@
 using common;
-using K_server.JobQueue;
-using K_server.solver;
 using LZ4;
 using Newtonsoft.Json;
 using System;
