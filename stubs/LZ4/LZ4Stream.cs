@@ -52,8 +52,14 @@ namespace LZ4
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing) {
+                // the rest of the frame (its end mark) is read, so that what follows it in the
+                // inner stream, such as the next request on a kept-alive connection, stays whole
+                byte[] rest = new byte[4096];
+                while (mode_ == LZ4StreamMode.Decompress && stream_.Read(rest, 0, rest.Length) > 0) {
+                }
                 stream_.Dispose();
+            }
             base.Dispose(disposing);
         }
     }
