@@ -55,19 +55,19 @@ namespace Tests
         public void Pause_stops_the_running_job_and_run_resumes_it_from_its_dump()
         {
             Login("pau");
-            var job = Run_Job("pau", Deck("pause.k", 3.0));
+            var job = Run_Job("pau", Deck("pause.k", 5.0));
             var mj = new Request_MJ { login_ = "pau", job_list_ = new[] { job }.ToList() };
             Wait("pau", job.uuid_, j => j.server_d3plot_count_ >= 3);
             Call("pause", mj);
             var paused = Wait("pau", job.uuid_, Ended);
             Assert.NotEqual(0u, paused.server_flags_ & Job.FLAG_RUN);
-            Assert.InRange(paused.server_d3plot_count_, 3, 30);
+            Assert.InRange(paused.server_d3plot_count_, 3, 50);
             string dir = Path.GetDirectoryName(paused.server_k_file_);
             Assert.True(File.Exists(Path.Combine(dir, "d3dump01")));
             var first = File.GetLastWriteTimeUtc(Path.Combine(dir, "d3plot"));
 
             Call("run", new Request_SJ { login_ = "pau", job_ = job });
-            var done = Wait("pau", job.uuid_, j => j.server_d3plot_count_ == 31 && (j.server_flags_ & Job.FLAG_RUN) == 0);
+            var done = Wait("pau", job.uuid_, j => j.server_d3plot_count_ == 51 && (j.server_flags_ & Job.FLAG_RUN) == 0);
             Assert.Equal(Job.NORMAL_T, done.server_solver_state_);
             Assert.Equal(first, File.GetLastWriteTimeUtc(Path.Combine(dir, "d3plot")));
         }

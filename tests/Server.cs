@@ -41,15 +41,17 @@ namespace Tests
             var ready = new ManualResetEvent(false);
             var t = new Thread(() => {
                 var w = new K_server.K_server();
-                w.HandleCreated += (s, e) => ready.Set();
+                w.Shown += (s, e) => ready.Set();
                 Application.Run(w);
             });
             t.SetApartmentState(ApartmentState.STA);
             t.IsBackground = true;
             t.Start();
             ready.WaitOne();
-            Window = K_server.K_server.Instance;
-            On(() => Window.start_Server());
+            // the window's thread must not wait for this static constructor: it reads no field
+            var window = K_server.K_server.Instance;
+            window.Invoke(new Action(window.start_Server));
+            Window = window;
         }
 
         public static void On(Action a) { Window.Invoke(a); }
