@@ -93,12 +93,10 @@ namespace Tests
                 var ms = new MemoryStream();
                 long size = Util.read_Long(cs);
                 cs.CopyTo(ms);
-                Assert_Equal(size, ms.Length);
+                Xunit.Assert.Equal(size, ms.Length);
                 return ms.ToArray();
             }
         }
-
-        static void Assert_Equal(long a, long b) { Xunit.Assert.Equal(a, b); }
 
         public static int Status(Func<HttpWebResponse> f)
         {
