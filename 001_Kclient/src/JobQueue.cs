@@ -286,9 +286,12 @@ internal class JobQueue
 		common.Job job = new common.Job();
 
 		job.login_ = login;
-		// The uuid is a timestamp in seconds, so two jobs allocated within the same second get the
-		// same uuid.
-		job.uuid_ = common.Util.Convert_To_Unix_Timestamp(DateTime.Now).ToString();
+		// The uuid is a timestamp in seconds; a second that a job of this login already holds
+		// gives way to the next free one, so two jobs allocated within the same second differ.
+		long uuid = common.Util.Convert_To_Unix_Timestamp(DateTime.Now);
+		while(find(login, uuid.ToString()) != null)
+			uuid++;
+		job.uuid_ = uuid.ToString();
 
 		// make new unique job name
 		job.name_ = generate_Name(job.login_, name);

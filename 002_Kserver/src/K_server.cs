@@ -1,10 +1,8 @@
 namespace K_server
 {
     using System;
-    using System.Diagnostics;
     using System.Drawing;
     using System.IO;
-    using System.Runtime.InteropServices;
     using System.Windows.Forms;
 
     using log4net;
@@ -280,21 +278,10 @@ namespace K_server
             }
         }
 
-        [DllImport("user32.dll")]
-        static extern bool ShowWindow(IntPtr hwnd, int cmd);
-        [DllImport("user32.dll")]
-        static extern bool SetForegroundWindow(IntPtr hwnd);
-
         // the first copy's window is brought to the front
         public static void show_Prev_Instance()
         {
-            Process     cur = Process.GetCurrentProcess();
-            foreach (Process p in Process.GetProcessesByName(cur.ProcessName)) {
-                if (p.Id != cur.Id && p.MainWindowHandle != IntPtr.Zero) {
-                    ShowWindow(p.MainWindowHandle, 9);  // SW_RESTORE
-                    SetForegroundWindow(p.MainWindowHandle);
-                }
-            }
+            SharedLib.WinApi.Show_Prev_Instance();
         }
     };
 };

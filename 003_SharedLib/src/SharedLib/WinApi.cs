@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace SharedLib
@@ -24,5 +25,24 @@ namespace SharedLib
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool CopyFileEx(string lpExistingFileName, string lpNewFileName,
             CopyProgressRoutine lpProgressRoutine, IntPtr lpData, IntPtr pbCancel, uint dwCopyFlags);
+
+        [DllImport("user32.dll")]
+        static extern bool ShowWindow(IntPtr hwnd, int cmd);
+        [DllImport("user32.dll")]
+        static extern bool SetForegroundWindow(IntPtr hwnd);
+
+        // the windows of the other copies of this program are brought to the front
+        public static void Show_Prev_Instance()
+        {
+            Process cur = Process.GetCurrentProcess();
+            foreach (Process p in Process.GetProcessesByName(cur.ProcessName))
+            {
+                if (p.Id != cur.Id && p.MainWindowHandle != IntPtr.Zero)
+                {
+                    ShowWindow(p.MainWindowHandle, 9);  // SW_RESTORE
+                    SetForegroundWindow(p.MainWindowHandle);
+                }
+            }
+        }
     }
 }
