@@ -10,7 +10,7 @@ dotnet build tests/Tests.csproj
 export XDG_CONFIG_HOME=$(mktemp -d) XDG_DATA_HOME=$(mktemp -d)
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 set +e
-timeout 1800 xvfb-run -a mono "$runner" tests/bin/Debug/net48/Tests.dll | tee /tmp/k-tests.out
+timeout 1800 xvfb-run -a mono "$runner" tests/bin/Debug/net48/Tests.dll -noshadow | tee /tmp/k-tests.out
 rc=${PIPESTATUS[0]}
 set -e
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' /tmp/k-tests.out |

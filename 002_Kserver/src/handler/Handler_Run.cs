@@ -56,6 +56,8 @@ namespace K_server.handler {
 					if (job_i.server_k_utc_time_ < req.job_.client_k_utc_time_) {
 						Log("restart, need upload: " + req.job_.name_);
 
+						// the old k-file is not run while the newer one is on its way
+						job_i.server_k_utc_time_ = 0;
 						job_i.server_flags_ |= 8u
 								| 256u;
 						res.need_upload_ = 1;
