@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
-# Installs what is missing (Mono, Xvfb), builds everything and runs the tests under Mono.
+# Installs what is missing (Mono, Xvfb, gcc), builds everything and runs the tests under Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null; then
-  apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth
+if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v gcc >/dev/null; then
+  apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth gcc
 fi
 dotnet build tests/Tests.csproj
 # settings.xml, user.xml and job.xml of the tests go to a folder of their own

@@ -10,7 +10,6 @@ namespace K_client
     using log4net;
 
     using XPTable.Editors;
-    using XPTable.Events;
     using XPTable.Models;
     using XPTable.Renderers;
 

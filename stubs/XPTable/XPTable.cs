@@ -141,7 +141,7 @@ namespace XPTable.Models
             DrawSubItem += draw_Cell;
             ColumnClick += (s, e) => {
                 if (HeaderClick != null)
-                    HeaderClick(this, new HeaderMouseEventArgs(columns_.Columns[e.Column], e.Column));
+                    HeaderClick(this, new HeaderMouseEventArgs(e.Column));
             };
             MouseDoubleClick += edit_Cell;
         }
@@ -218,7 +218,7 @@ namespace XPTable.Models
                 return;
             editor.Edit(this, hit.SubItem.Bounds, row.Cells[column], () => {
                 if (CellEdited != null)
-                    CellEdited(this, new CellEditEventArgs(row.Cells[column], column, row));
+                    CellEdited(this, new CellEditEventArgs(row.Cells[column], row));
             });
         }
     }
@@ -271,9 +271,7 @@ namespace XPTable.Events
 
     public class HeaderMouseEventArgs : EventArgs
     {
-        public HeaderMouseEventArgs(Column column, int index) { Column = column; Index = index; }
-
-        public Column Column { get; private set; }
+        public HeaderMouseEventArgs(int index) { Index = index; }
 
         public int Index { get; private set; }
     }
@@ -282,11 +280,9 @@ namespace XPTable.Events
 
     public class CellEditEventArgs : EventArgs
     {
-        public CellEditEventArgs(Cell cell, int column, Row row) { Cell = cell; Column = column; Row = row; }
+        public CellEditEventArgs(Cell cell, Row row) { Cell = cell; Row = row; }
 
         public Cell Cell { get; private set; }
-
-        public int Column { get; private set; }
 
         public Row Row { get; private set; }
     }
