@@ -48,6 +48,10 @@ namespace Tests
             Assert.Equal(Response.OK, Call("add", new Request_SJ { login_ = "bob", job_ = job }).res_);
             var list = Call("refresh", new Request_Common { login_ = "bob" }).job_;
             Assert.Single(list, j => j.uuid_ == job.uuid_);
+
+            var outside = new Job { login_ = "bob", uuid_ = "x/../../escape", name_ = "model.k", server_k_file_ = "model.k" };
+            Assert.NotEqual(Response.OK, Call("add", new Request_SJ { login_ = "bob", job_ = outside }).res_);
+            Assert.False(Directory.Exists(Path.Combine(Workdir, "escape")));
         }
 
         [Fact]

@@ -56,17 +56,20 @@ namespace K_server
 							// With the resolver cleared, DTDs and external entities in the file
 							// are never fetched.
 							xr.XmlResolver = null;
-							item_ = (List<Job>)x_list.Deserialize(xr);
+							// Filled in place: the other threads lock this same list.
+							item_.AddRange((List<Job>)x_list.Deserialize(xr) ?? new List<Job>());
 						}
 					}
 					catch(Exception ex)
 					{
 						Log("ERROR: unable to read '"+fileName+"', msg="+ex);
+						// save_ replaces job.xml, so the jobs that could not be read are kept here.
+						File.Copy(fileName, fileName + ".unread", true);
 					}
 				}
 
-				// A failed Deserialize leaves the cleared list as it was, but a null result is
-				// still possible, so this guard keeps later code from seeing a null list.
+				// A failed or empty Deserialize leaves the cleared list as it was; item_ itself is
+				// never replaced.
 				if (item_ == null) item_ = new List<Job>();
 
 				validate_();

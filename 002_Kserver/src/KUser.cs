@@ -46,6 +46,8 @@ namespace K_server
 				catch(Exception e)
 				{
 					K_server.Instance.Log("ERROR: unable to read '"+fileName+"', msg="+e);
+					// save replaces user.xml, so the users that could not be read are kept here.
+					File.Copy(fileName, fileName + ".unread", true);
 				}
 			}
 

@@ -54,6 +54,9 @@ namespace K_server.handler
             string  jdir = Path.Combine(server.workdir_, user.uid_);
             string  folder = Path.ChangeExtension(k_file, job.uuid_);
             string  fp = System.IO.Path.Combine(jdir, folder);
+            if (Path.GetDirectoryName(Path.GetFullPath(fp)) != Path.GetFullPath(jdir)) {
+                throw new IOException("job folder '" + folder + "' is not in '" + jdir + "'");
+            }
             if (!Directory.Exists(fp)) {
                 Directory.CreateDirectory(fp);
             }
