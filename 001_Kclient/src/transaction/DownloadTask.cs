@@ -231,6 +231,7 @@ namespace K_client.transaction {
 							// скорректировать общий размер - файл может страто или уменьшился
 							total_size_ += sz;
 							total_size_ -= jf.fsize_;
+							jf.fsize_ = sz;
 						}
 						// файл может уменьшиться
 						long len = 0;
@@ -344,6 +345,7 @@ namespace K_client.transaction {
 			}
 			// копирование файла закончено
 			download_size_ += copy_size_;
+			copy_size_ = 0;
 
 			// если файл уже загружался, то он может быть блокирован
 			if (File.Exists(dst)) {
