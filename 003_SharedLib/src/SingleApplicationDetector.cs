@@ -35,10 +35,15 @@ public static class SingleApplicationDetector
         catch (Exception)
         {
             // The first copy keeps this handle in the field; the name stays visible to later
-            // copies until Close is called.
-            semaphore_ = new Semaphore(0, 1, g_guid);
-
-            return false;
+            // copies until Close is called. A copy that started at the same moment and created
+            // the semaphore first makes created_new false here.
+            bool created_new;
+            semaphore_ = new Semaphore(0, 1, g_guid, out created_new);
+            if (!created_new)
+            {
+                SingleApplicationDetector.Close();
+            }
+            return !created_new;
         }
     }
 
