@@ -24,7 +24,7 @@ internal class JobQueue
 		// job added gets 1073741825.
 		job.server_order_ = 1073741823 + (job_counter_++);
 		job.client_order_ = job.server_order_;
-		job.client_flags_ = 1u; // job to send
+		job.client_flags_ = common.Job.FLAG_ADD; // job to send
 
 		item_.Add(job);
 		return job;
@@ -45,7 +45,7 @@ internal class JobQueue
 		// moves one place down.
 		job.server_order_ = i;
 		job.client_order_ = i;
-		job.client_flags_ = 1u; // job to send
+		job.client_flags_ = common.Job.FLAG_ADD; // job to send
 
 		item_.Insert(i, job);
 		return job;
@@ -197,7 +197,7 @@ internal class JobQueue
 		foreach(common.Job job in this.item_)
 		{
 			// do not remove this job when it is for transmission!
-			if((job.client_flags_ & 1u) == 0)
+			if((job.client_flags_ & common.Job.FLAG_ADD) == 0)
 			{
 				// we want to remove this job
 				job.mark_ = true;
@@ -211,9 +211,9 @@ internal class JobQueue
 
 		foreach(common.Job sjob in list)
 		{
-			// Server jobs with any of the bits in 96 set are skipped entirely: an existing client
+			// Server jobs that are to be killed or removed are skipped entirely: an existing client
 			// copy stays marked and is removed, and no new entry is created.
-			if((sjob.server_flags_ & 96u) == 0) // not up/download !
+			if((sjob.server_flags_ & (common.Job.FLAG_KILL | common.Job.FLAG_REMOVE)) == 0) // not killed or removed !
 			{
 				common.Job cjob = find(sjob.login_, sjob.uuid_);
 				if(cjob != null) // existing
@@ -221,7 +221,7 @@ internal class JobQueue
 					// Sync with information from Server ...
 
 					// we must keep longer names (be able to fix bug with sync server)
-					if((cjob.client_flags_ & 128u) == 0)
+					if((cjob.client_flags_ & common.Job.FLAG_RENAME) == 0)
 					{
 						cjob.name_ = sjob.name_;
 						cjob.description_ = sjob.description_;
@@ -348,7 +348,7 @@ internal class JobQueue
 		job.local_server_test_ = -1; // not found
 		try
 		{
-			string local_test_path = Path.Combine(job.local_dir_, "k_local.test");
+			string local_test_path = Path.Combine(job.local_dir_, common.Job.LOCAL_TEST);
 			if(!File.Exists(local_test_path))
 				return;
 			// The local solver only counts as found when the test file's time equals the server
@@ -413,7 +413,7 @@ internal class JobQueue
 	{
 		// uncheck all that may continue in sending
 		foreach(common.Job job in this.item_)
-			job.client_flags_ &= ~0xF00u;
+			job.client_flags_ &= ~(common.Job.FLAG_UPLOAD | common.Job.FLAG_QUERY | common.Job.FLAG_QUERY_MESSAG | common.Job.FLAG_QUERY_K);
 	}
 
 	// clear and do NOT call this any more (must re-login)

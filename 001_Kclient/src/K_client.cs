@@ -187,23 +187,23 @@ namespace K_client
         Dictionary<string, Type> handler_ = new Dictionary<string, Type>();
         public MyWebClient()
         {
-            handler_.Add("login", typeof(global::K_client.handler.Handler_Login));
-            handler_.Add("refresh", typeof(global::K_client.handler.Handler_Abstract));
-            handler_.Add("kill", typeof(global::K_client.handler.Handler_Kill));
-            handler_.Add("remove", typeof(global::K_client.handler.Handler_Abstract));
-            handler_.Add("pause", typeof(global::K_client.handler.Handler_Abstract));
-            handler_.Add("add", typeof(global::K_client.handler.Handler_Abstract));
-            handler_.Add("upload", typeof(global::K_client.handler.Handler_Abstract));
-            handler_.Add("rename", typeof(global::K_client.handler.Handler_Abstract));
-            handler_.Add("move_up", typeof(global::K_client.handler.Handler_Abstract));
-            handler_.Add("move_down", typeof(global::K_client.handler.Handler_Abstract));
-            handler_.Add("move_drop", typeof(global::K_client.handler.Handler_Abstract));
-            handler_.Add("run", typeof(global::K_client.handler.Handler_Run));
-            handler_.Add("restart", typeof(global::K_client.handler.Handler_Run));
-            handler_.Add("query", typeof(global::K_client.handler.Handler_Query));
-            handler_.Add("query_messag", typeof(global::K_client.handler.Handler_Query));
-            handler_.Add("query_k", typeof(global::K_client.handler.Handler_Query));
-            handler_.Add("test_upload", typeof(global::K_client.handler.Handler_Abstract));
+            handler_.Add(common.Request_Common.LOGIN, typeof(global::K_client.handler.Handler_Login));
+            handler_.Add(common.Request_Common.REFRESH, typeof(global::K_client.handler.Handler_Abstract));
+            handler_.Add(common.Request_Common.KILL, typeof(global::K_client.handler.Handler_Kill));
+            handler_.Add(common.Request_Common.REMOVE, typeof(global::K_client.handler.Handler_Abstract));
+            handler_.Add(common.Request_Common.PAUSE, typeof(global::K_client.handler.Handler_Abstract));
+            handler_.Add(common.Request_Common.ADD, typeof(global::K_client.handler.Handler_Abstract));
+            handler_.Add(common.Request_Common.UPLOAD, typeof(global::K_client.handler.Handler_Abstract));
+            handler_.Add(common.Request_Common.RENAME, typeof(global::K_client.handler.Handler_Abstract));
+            handler_.Add(common.Request_Common.MOVE_UP, typeof(global::K_client.handler.Handler_Abstract));
+            handler_.Add(common.Request_Common.MOVE_DOWN, typeof(global::K_client.handler.Handler_Abstract));
+            handler_.Add(common.Request_Common.MOVE_DROP, typeof(global::K_client.handler.Handler_Abstract));
+            handler_.Add(common.Request_Common.RUN, typeof(global::K_client.handler.Handler_Run));
+            handler_.Add(common.Request_Common.RESTART, typeof(global::K_client.handler.Handler_Run));
+            handler_.Add(common.Request_Common.QUERY, typeof(global::K_client.handler.Handler_Query));
+            handler_.Add(common.Request_Common.QUERY_MESSAG, typeof(global::K_client.handler.Handler_Query));
+            handler_.Add(common.Request_Common.QUERY_K, typeof(global::K_client.handler.Handler_Query));
+            handler_.Add(common.Request_Common.TEST_UPLOAD, typeof(global::K_client.handler.Handler_Abstract));
         }
 
         public void on_Complete(transaction.Transaction t)
@@ -242,9 +242,9 @@ namespace K_client
         public void login_To_Server()
         {
             common.Request_Login req = new common.Request_Login();
-            req.name_ = "login";
+            req.name_ = common.Request_Common.LOGIN;
             req.register_new_ = register_new_user_ ? 1 : 0;
-            req.version_ = "1.6";
+            req.version_ = common.Response.INTERFACE_VERSION;
             // The register flag is used once; it is cleared as soon as the request is built so a
             // later re-login does not register again.
             register_new_user_ = false;
@@ -267,7 +267,7 @@ namespace K_client
         public void refresh_Jobs(bool ByTimer)
         {
             common.Request_Common req = new common.Request_Common();
-            req.name_ = "refresh";
+            req.name_ = common.Request_Common.REFRESH;
             req.by_timer_ = ByTimer ? 1 : 0;
             execute_Request(req);
         }
@@ -279,7 +279,7 @@ namespace K_client
             // The pending flag is cleared before sending, so the same job is not queued again
             // while this request runs.
             job.client_flags_ &= ~flag;
-            if ("restart" == rname)
+            if (common.Request_Common.RESTART == rname)
             {
                 JobQueue.update_Job_Client_Stat(job);
             }
@@ -296,10 +296,10 @@ namespace K_client
         {
             K_client.Instance.update_Upload_Progress(0);
             JobQueue.update_Job_Client_Stat(job);
-            // Flag 256 is cleared once the upload is sent, as with the flags in process_SJ.
-            job.client_flags_ &= ~256u;
+            // FLAG_UPLOAD is cleared once the upload is sent, as with the flags in process_SJ.
+            job.client_flags_ &= ~common.Job.FLAG_UPLOAD;
             common.Request_Upload req = new common.Request_Upload();
-            req.name_ = "upload";
+            req.name_ = common.Request_Common.UPLOAD;
             req.job_ = job;
             req.k_utc_time_ = job.client_k_utc_time_;
             execute_Request(req);
@@ -352,9 +352,8 @@ namespace K_client
         }
         internal void cancel_Download_If(common.Job job)
         {
-            // Clears all three pending download flags (512, 1024, 2048) even when this job has no
-            // running download.
-            job.client_flags_ &= ~(512u | 1024u | 2048u);
+            // Clears all three pending download flags even when this job has no running download.
+            job.client_flags_ &= ~(common.Job.FLAG_QUERY | common.Job.FLAG_QUERY_MESSAG | common.Job.FLAG_QUERY_K);
             if (null != downloader_ && downloader_.job_ == job && downloader_.stop())
             {
                 downloader_ = null;
@@ -366,21 +365,21 @@ namespace K_client
         }
         internal void query_Download_Job(common.Job job)
         {
-            // Only one query is sent per call, in the order 2048, 1024, 512; the caller must call
+            // Only one query is sent per call, in the order k-file, messages, results; the caller must call
             // again for the flags that remain.
-            if ((job.client_flags_ & 2048u) != 0)
+            if ((job.client_flags_ & common.Job.FLAG_QUERY_K) != 0)
             {
-                process_SJ(job, "query_k", 2048u);
+                process_SJ(job, common.Request_Common.QUERY_K, common.Job.FLAG_QUERY_K);
                 return;
             }
-            if ((job.client_flags_ & 1024u) != 0)
+            if ((job.client_flags_ & common.Job.FLAG_QUERY_MESSAG) != 0)
             {
-                process_SJ(job, "query_messag", 1024u);
+                process_SJ(job, common.Request_Common.QUERY_MESSAG, common.Job.FLAG_QUERY_MESSAG);
                 return;
             }
-            if ((job.client_flags_ & 512u) != 0)
+            if ((job.client_flags_ & common.Job.FLAG_QUERY) != 0)
             {
-                process_SJ(job, "query", 512u);
+                process_SJ(job, common.Request_Common.QUERY, common.Job.FLAG_QUERY);
                 return;
             }
         }
@@ -415,7 +414,7 @@ namespace K_client
             job.k_size_ = 0;
             job.client_k_utc_time_ = 0;
             // knot has different timestamp, need to download it
-            download_Results(job, "query_k", list);
+            download_Results(job, common.Request_Common.QUERY_K, list);
 
         }
 
@@ -440,7 +439,7 @@ namespace K_client
             }
             K_client.Instance.update_Upload_Progress(0);
             common.Request_Debug req = new common.Request_Debug();
-            req.name_ = "test_upload";
+            req.name_ = common.Request_Common.TEST_UPLOAD;
             req.file_name_ = fname;
             execute_Request(req);
         }
@@ -459,7 +458,7 @@ namespace K_client
                 Directory.CreateDirectory(dst_dir);
             }
             K_client.Instance.update_Download_Progress(0);
-            transaction.DownloadTask d = new global::K_client.transaction.DownloadTask(job, "test_download", list);
+            transaction.DownloadTask d = new global::K_client.transaction.DownloadTask(job, common.Request_Common.TEST_DOWNLOAD, list);
             d.sub_dir_ = src_sub_dir;
             d.dst_dir_ = dst_dir;
             downloader_ = d;

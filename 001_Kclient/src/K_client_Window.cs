@@ -35,8 +35,9 @@ namespace K_client
         static readonly uint[]  flag_ = { Job.FLAG_ADD, Job.FLAG_UPLOAD, Job.FLAG_RUN, Job.FLAG_RESTART,
             Job.FLAG_PAUSE, Job.FLAG_KILL, Job.FLAG_REMOVE, Job.FLAG_RENAME, Job.FLAG_MOVE_UP,
             Job.FLAG_MOVE_DOWN, Job.FLAG_MOVE_DROP };
-        static readonly string[] request_ = { "add", "upload", "run", "restart", "pause", "kill", "remove",
-            "rename", "move_up", "move_down", "move_drop" };
+        static readonly string[] request_ = { Request_Common.ADD, Request_Common.UPLOAD, Request_Common.RUN,
+            Request_Common.RESTART, Request_Common.PAUSE, Request_Common.KILL, Request_Common.REMOVE,
+            Request_Common.RENAME, Request_Common.MOVE_UP, Request_Common.MOVE_DOWN, Request_Common.MOVE_DROP };
         const uint  MULTI_JOB = Job.FLAG_PAUSE | Job.FLAG_KILL | Job.FLAG_REMOVE;
         const uint  DOWNLOAD = Job.FLAG_QUERY | Job.FLAG_QUERY_MESSAG | Job.FLAG_QUERY_K;
 

@@ -25,25 +25,25 @@ namespace K_server
 
         public MyWebServer()
         {
-            handler_.Add("login", typeof(Handler_Login));
-            handler_.Add("refresh", typeof(Handler_Refresh));
-            handler_.Add("kill", typeof(Handler_Kill));
-            handler_.Add("remove", typeof(Handler_Kill));
-            handler_.Add("pause", typeof(Handler_Pause));
-            handler_.Add("add", typeof(Handler_Add));
-            handler_.Add("upload", typeof(Handler_Upload));
-            handler_.Add("rename", typeof(Handler_Rename));
-            handler_.Add("move_up", typeof(Handler_Move));
-            handler_.Add("move_down", typeof(Handler_Move));
-            handler_.Add("move_drop", typeof(Handler_Move));
-            handler_.Add("run", typeof(Handler_Run));
-            handler_.Add("restart", typeof(Handler_Run));
-            handler_.Add("query", typeof(Handler_Query));
-            handler_.Add("query_messag", typeof(Handler_Query));
-            handler_.Add("query_k", typeof(Handler_Query));
-            handler_.Add("download", typeof(Handler_Download));
-            handler_.Add("test_upload", typeof(Handler_TestUpload));
-            handler_.Add("test_download", typeof(Handler_TestDownload));
+            handler_.Add(Request_Common.LOGIN, typeof(Handler_Login));
+            handler_.Add(Request_Common.REFRESH, typeof(Handler_Refresh));
+            handler_.Add(Request_Common.KILL, typeof(Handler_Kill));
+            handler_.Add(Request_Common.REMOVE, typeof(Handler_Kill));
+            handler_.Add(Request_Common.PAUSE, typeof(Handler_Pause));
+            handler_.Add(Request_Common.ADD, typeof(Handler_Add));
+            handler_.Add(Request_Common.UPLOAD, typeof(Handler_Upload));
+            handler_.Add(Request_Common.RENAME, typeof(Handler_Rename));
+            handler_.Add(Request_Common.MOVE_UP, typeof(Handler_Move));
+            handler_.Add(Request_Common.MOVE_DOWN, typeof(Handler_Move));
+            handler_.Add(Request_Common.MOVE_DROP, typeof(Handler_Move));
+            handler_.Add(Request_Common.RUN, typeof(Handler_Run));
+            handler_.Add(Request_Common.RESTART, typeof(Handler_Run));
+            handler_.Add(Request_Common.QUERY, typeof(Handler_Query));
+            handler_.Add(Request_Common.QUERY_MESSAG, typeof(Handler_Query));
+            handler_.Add(Request_Common.QUERY_K, typeof(Handler_Query));
+            handler_.Add(Request_Common.DOWNLOAD, typeof(Handler_Download));
+            handler_.Add(Request_Common.TEST_UPLOAD, typeof(Handler_TestUpload));
+            handler_.Add(Request_Common.TEST_DOWNLOAD, typeof(Handler_TestDownload));
         }
 
         internal void  start(string ip, ushort port, string password, string workdir)

@@ -7,7 +7,7 @@ namespace K_client.handler {
 
 		public override void handle(MyWebClient client, transaction.Transaction t) {
 			Log("res=" + t.res_.res_);
-			if (t.res_.res_ == "OK") {
+			if (t.res_.res_ == Response.OK) {
 				// убить локальные папки с задачами
 				ThreadPool.QueueUserWorkItem(do_Kill, t.req_);
 			} else {

@@ -5,13 +5,13 @@ namespace K_client.handler {
 
 		public override void handle(MyWebClient client, transaction.Transaction t) {
 			Log("res=" + t.res_.res_);
-			if (t.res_.res_ == "OK") {
+			if (t.res_.res_ == Response.OK) {
 				if (client.uid_.Length <= 0) {
 					return;
 				}
 				// res - Объект
 				var request = t.req_ as Request_SJ;
-				if(request.name_ == "query_k") {
+				if(request.name_ == Request_Common.QUERY_K) {
 					// - нужно скачать файл 
 					client.download_K(request.job_, t.res_.file_);
 				} else {

@@ -4,11 +4,11 @@ namespace K_client.handler {
 
 		public override void handle(MyWebClient client, transaction.Transaction t) {
 			Log("res=" + t.res_.res_);
-			if (t.res_.res_ == "OK") {
+			if (t.res_.res_ == Response.OK) {
 				var request = t.req_ as Request_SJ;
 				if (0!= t.res_.need_upload_) {
 					// при upload in_queue
-					request.job_.client_flags_ |= 0x100u;
+					request.job_.client_flags_ |= Job.FLAG_UPLOAD;
 				}
 			} else {
 				Log(t.res_.msg_);

@@ -55,7 +55,7 @@ namespace K_client.transaction {
 			server_k_file_ = job.server_k_file_;
 			client_k_file_ = job.k_file_;
 			req_ = new Request_Download();
-			req_.name_ = "download";
+			req_.name_ = Request_Common.DOWNLOAD;
 			req_.job_ = job;
 			req_.login_ = settings.login;
 			// файлы задачи, которые надо скачать
@@ -88,8 +88,8 @@ namespace K_client.transaction {
 			var sw = Stopwatch.StartNew();
 			// Query может быть нескольких файлов
 			switch(cmd_) {
-			case "query": prepare_Results(); break;
-			case "query_messag": prepare_Messag(); break;
+			case Request_Common.QUERY: prepare_Results(); break;
+			case Request_Common.QUERY_MESSAG: prepare_Messag(); break;
 			}
 			prepare_Progress();
 			var can_use_net = server_share_.Length > 0 && Directory.Exists(server_share_);
@@ -112,7 +112,7 @@ namespace K_client.transaction {
 				}
 				
 			}
-			K_client.Instance.on_Download_Finish(this, "OK", null);
+			K_client.Instance.on_Download_Finish(this, Response.OK, null);
 			Log("task::finish download '" + job_.name_ + "', in " + (sw.ElapsedMilliseconds * 0.001).ToString() + "s");
 		}
 		private void prepare_Results() {

@@ -49,7 +49,7 @@ namespace K_client.transaction {
 			if (null != req_ as Request_Debug) {
 				var rd = req_ as Request_Debug;
 				rd.retries_ = MAX_RETRIES;
-				if (rd.name_ == "test_upload") {
+				if (rd.name_ == Request_Common.TEST_UPLOAD) {
 					file_to_upload_ = rd.file_name_; // from request
 				}
 			}
@@ -85,7 +85,7 @@ namespace K_client.transaction {
 				K_client.Instance.on_Request_Error(this, "EXCEPTION in " + name + ": " + e.Message, 0);
 				return;
 			}
-			K_client.Instance.on_Request_Complete(this, "OK", 0);
+			K_client.Instance.on_Request_Complete(this, Response.OK, 0);
 		}
 		private void upload_File() {
 			var name = get_Name();
@@ -141,7 +141,7 @@ namespace K_client.transaction {
 				K_client.Instance.on_Request_Error(this, "EXCEPTION in " + name + ": " + e.Message, 0);
 				return;
 			}
-			K_client.Instance.on_Request_Complete(this, "OK", 0);
+			K_client.Instance.on_Request_Complete(this, Response.OK, 0);
 		}
 		private void test_Aborted() {
 			if (stop_signal_ != 0) {

@@ -26,7 +26,7 @@ namespace K_server.handler
             client.Response.ContentType = "binary";
             using (Stream output = client.Response.OutputStream)
             using (LZ4Stream lz4 = new LZ4Stream(output, LZ4StreamMode.Compress, LZ4StreamFlags.IsolateInnerStream, 1024 * 1024)) {
-                if (res.res_ == "OK") {
+                if (res.res_ == Response.OK) {
                     string  s = server.job_.serialize_Response(res);
                     Util.write_String(lz4, s);
                 }

@@ -18,7 +18,7 @@ namespace K_server.handler
                 handle_Ex(server, req, client, r);
             }
             catch (System.Exception ex) {
-                r.res_ = "EXCEPTION";
+                r.res_ = Response.EXCEPTION;
                 r.msg_ = ex.Message;
             }
 
@@ -29,8 +29,8 @@ namespace K_server.handler
         {
             KUser   u = server.users_.find(req.login_);
             if (u == null) {
-                res.res_ = "ERROR";
-                res.msg_ = "user not found";
+                res.res_ = Response.ERROR;
+                res.msg_ = Response.USER_NOT_FOUND;
                 return;
             }
 
@@ -45,7 +45,7 @@ namespace K_server.handler
                 K_server.Instance.pump();
             }
 
-            res.res_ = "OK";
+            res.res_ = Response.OK;
         }
 
         private void init_Job(Job job, MyWebServer server, Request_SJ req, HttpListenerContext client, KUser user)
@@ -61,7 +61,7 @@ namespace K_server.handler
                 Directory.CreateDirectory(fp);
             }
 
-            string  test_fname = Path.Combine(fp, "k_local.test");
+            string  test_fname = Path.Combine(fp, Job.LOCAL_TEST);
             if (!File.Exists(test_fname)) {
                 using (File.Create(test_fname)) {
                 }

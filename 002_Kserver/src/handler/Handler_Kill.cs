@@ -14,7 +14,7 @@ namespace K_server.handler {
 				handle_Ex(server, cmd, req, client, resp);
 
 			} catch (Exception ex) {
-				resp.res_ = "EXCEPTION";
+				resp.res_ = Response.EXCEPTION;
 				resp.msg_ = ex.Message;
 			}
 
@@ -26,15 +26,15 @@ namespace K_server.handler {
 		private void handle_Ex(MyWebServer server, string cmd, Request_MJ req, HttpListenerContext client, Response res) {
 			var user_i = server.users_.find(req.login_);
 			if (user_i == null) {
-				res.res_ = "ERROR";
-				res.msg_ = "user not found";
+				res.res_ = Response.ERROR;
+				res.msg_ = Response.USER_NOT_FOUND;
 
 				return;
 			}
 
-			server.job_.mark_Jobs(user_i, req.password_ == server.admin_password_, req.job_list_, ("kill" == cmd) ? 32u : 64u, 256u);
+			server.job_.mark_Jobs(user_i, req.password_ == server.admin_password_, req.job_list_, (Request_Common.KILL == cmd) ? Job.FLAG_KILL : Job.FLAG_REMOVE, Job.FLAG_UPLOAD);
 
-			res.res_ = "OK";
+			res.res_ = Response.OK;
 		}
 	}
 }

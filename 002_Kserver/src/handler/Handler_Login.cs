@@ -15,7 +15,7 @@ namespace K_server.handler {
 				handle_Ex(server, req, client, resp);
 
 			} catch (Exception ex) {
-				resp.res_ = "EXCEPTION";
+				resp.res_ = Response.EXCEPTION;
 				resp.msg_ = ex.Message;
 			}
 
@@ -23,9 +23,9 @@ namespace K_server.handler {
 		}
 
 		private void handle_Ex(MyWebServer server, Request_Login req, HttpListenerContext client, Response res) {
-			if (req.version_ != "1.6") {
-				res.res_ = "WRONG_VERSION";
-				res.msg_ = "server version: 1.6 != client version: " + req.version_;
+			if (req.version_ != Response.INTERFACE_VERSION) {
+				res.res_ = Response.WRONG_VERSION;
+				res.msg_ = Response.SERVER_VERSION + Response.INTERFACE_VERSION + Response.CLIENT_VERSION + req.version_;
 
 				return;
 			}
@@ -37,17 +37,17 @@ namespace K_server.handler {
 			}
 
 			if (user_i != null) {
-				res.res_ = "OK";
+				res.res_ = Response.OK;
 				res.uid_ = user_i.uid_;
 				res.is_admin_ = req.password_ == server.admin_password_ ? 1 : 0;
 
 			} else if (req.register_new_ == 0) {
-				res.res_ = "WARNING";
-				res.msg_ = "user not found";
+				res.res_ = Response.WARNING;
+				res.msg_ = Response.USER_NOT_FOUND;
 
 			} else {
-				res.res_ = "ERROR";
-				res.msg_ = "register user failed";
+				res.res_ = Response.ERROR;
+				res.msg_ = Response.REGISTER_USER_FAILED;
 			}
 		}
 

@@ -14,7 +14,7 @@ namespace K_server.handler {
 				handle_Ex(server, cmd, req, client, resp);
 
 			} catch (Exception ex) {
-				resp.res_ = "EXCEPTION";
+				resp.res_ = Response.EXCEPTION;
 				resp.msg_ = ex.Message;
 			}
 
@@ -24,8 +24,8 @@ namespace K_server.handler {
 		private void handle_Ex(MyWebServer server, string cmd, Request_SJ req, HttpListenerContext client, Response res) {
 			var user_i = server.users_.find(req.login_);
 			if (user_i == null) {
-				res.res_ = "ERROR";
-				res.msg_ = "user not found";
+				res.res_ = Response.ERROR;
+				res.msg_ = Response.USER_NOT_FOUND;
 
 				return;
 			}
@@ -35,31 +35,31 @@ namespace K_server.handler {
 			lock (server.job_.item_) {
 				var job_i = server.job_.find_(req.job_.login_, req.job_.uuid_);
 				if (job_i == null) {
-					res.res_ = "ERROR";
-					res.msg_ = "job not found";
+					res.res_ = Response.ERROR;
+					res.msg_ = Response.JOB_NOT_FOUND;
 
 					return;
 				}
 
-				if ("move_up" == cmd) {
+				if (Request_Common.MOVE_UP == cmd) {
 					if (!server.job_.move_Up_(user_i, is_admin, job_i)) {
-						res.res_ = "OK";
-						res.msg_ = "job is not movable";
+						res.res_ = Response.OK;
+						res.msg_ = Response.JOB_IS_NOT_MOVABLE;
 
 						return;
 					}
 
-				} else if ("move_down" == cmd) {
+				} else if (Request_Common.MOVE_DOWN == cmd) {
 					if (!server.job_.move_Down_(user_i, is_admin, job_i)) {
-						res.res_ = "OK";
-						res.msg_ = "job is not movable";
+						res.res_ = Response.OK;
+						res.msg_ = Response.JOB_IS_NOT_MOVABLE;
 
 						return;
 					}
-				} else if ("move_drop" == cmd) {
+				} else if (Request_Common.MOVE_DROP == cmd) {
 					if (!server.job_.move_(user_i, is_admin, job_i, req.job_.client_order_)) {
-						res.res_ = "OK";
-						res.msg_ = "job is not movable";
+						res.res_ = Response.OK;
+						res.msg_ = Response.JOB_IS_NOT_MOVABLE;
 
 						return;
 					}
@@ -68,7 +68,7 @@ namespace K_server.handler {
 				server.job_.save_();
 			}
 
-			res.res_ = "OK";
+			res.res_ = Response.OK;
 		}
 	}
 }

@@ -14,7 +14,7 @@ namespace K_server.handler {
 				handle_Ex(server, req, client, resp);
 
 			} catch (Exception ex) {
-				resp.res_ = "EXCEPTION";
+				resp.res_ = Response.EXCEPTION;
 				resp.msg_ = ex.Message;
 			}
 
@@ -24,16 +24,16 @@ namespace K_server.handler {
 		private void handle_Ex(MyWebServer server, Request_MJ req, HttpListenerContext client, Response res) {
 			var user_i = server.users_.find(req.login_);
 			if (user_i == null) {
-				res.res_ = "ERROR";
-				res.msg_ = "user not found";
+				res.res_ = Response.ERROR;
+				res.msg_ = Response.USER_NOT_FOUND;
 
 				return;
 			}
 
-			server.job_.mark_Jobs(user_i, req.password_ == server.admin_password_, req.job_list_, 4u, 256u);
+			server.job_.mark_Jobs(user_i, req.password_ == server.admin_password_, req.job_list_, Job.FLAG_PAUSE, Job.FLAG_UPLOAD);
 
 			K_server.Instance.pump();
-			res.res_ = "OK";
+			res.res_ = Response.OK;
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace K_server.handler {
 				handle_Ex(server, cmd, req, client, resp);
 
 			} catch (Exception ex) {
-				resp.res_ = "EXCEPTION";
+				resp.res_ = Response.EXCEPTION;
 				resp.msg_ = ex.Message;
 			}
 
@@ -26,8 +26,8 @@ namespace K_server.handler {
 		private void handle_Ex(MyWebServer server, string cmd, Request_SJ req, HttpListenerContext client, Response res) {
 			var user_i = server.users_.find(req.login_);
 			if (user_i == null) {
-				res.res_ = "ERROR";
-				res.msg_ = "user not found";
+				res.res_ = Response.ERROR;
+				res.msg_ = Response.USER_NOT_FOUND;
 
 				return;
 			}
@@ -37,15 +37,15 @@ namespace K_server.handler {
 			lock (server.job_.item_) {
 				var job_i = server.job_.find_(req.job_.login_, req.job_.uuid_);
 				if (job_i == null) {
-					res.res_ = "ERROR";
-					res.msg_ = "job not found";
+					res.res_ = Response.ERROR;
+					res.msg_ = Response.JOB_NOT_FOUND;
 
 					return;
 				}
 
 				res.file_ = new List<JobFile>();
 
-				if ("query_k" == cmd) {
+				if (Request_Common.QUERY_K == cmd) {
 					JobFile f = new JobFile();
 
 					JobQueue.update_Job_Server_Info_(job_i);
@@ -61,7 +61,7 @@ namespace K_server.handler {
 				}
 			}
 			if (dir_path != null) {
-				if ("query_messag" == cmd) {
+				if (Request_Common.QUERY_MESSAG == cmd) {
 					build_Messag_List(dir_path, res);
 				} else {
 					build_Result_List(dir_path, res);
@@ -70,7 +70,7 @@ namespace K_server.handler {
 				res.file_.Sort((JobFile x, JobFile y) => Math.Sign(x.fsize_ - y.fsize_));
 			}
 
-			res.res_ = "OK";
+			res.res_ = Response.OK;
 		}
 
 		private void build_Messag_List(string dir, Response res) {

@@ -9,7 +9,7 @@ namespace K_server.handler {
 			var req = JsonConvert.DeserializeObject<Request_Common>(json_s);
 
 			var resp = new Response();
-			resp.res_ = "OK";
+			resp.res_ = Response.OK;
 
 			write_Response(resp, server, client);
 

@@ -14,7 +14,7 @@ namespace K_server.handler {
 				handle_Ex(server, req, client, resp);
 
 			} catch (Exception ex) {
-				resp.res_ = "EXCEPTION";
+				resp.res_ = Response.EXCEPTION;
 				resp.msg_ = ex.Message;
 			}
 
@@ -24,8 +24,8 @@ namespace K_server.handler {
 		private void handle_Ex(MyWebServer server, Request_SJ req, HttpListenerContext client, Response res) {
 			var user_i = server.users_.find(req.login_);
 			if (user_i == null) {
-				res.res_ = "ERROR";
-				res.msg_ = "user not found";
+				res.res_ = Response.ERROR;
+				res.msg_ = Response.USER_NOT_FOUND;
 
 				return;
 			}
@@ -33,8 +33,8 @@ namespace K_server.handler {
 			lock (server.job_.item_) {
 				var job_i = server.job_.find_(req.job_.login_, req.job_.uuid_);
 				if (job_i == null) {
-					res.res_ = "ERROR";
-					res.msg_ = "job not found";
+					res.res_ = Response.ERROR;
+					res.msg_ = Response.JOB_NOT_FOUND;
 
 					return;
 				}
@@ -45,7 +45,7 @@ namespace K_server.handler {
 				server.job_.save_();
 			}
 
-			res.res_ = "OK";
+			res.res_ = Response.OK;
 		}
 	}
 }

@@ -23,7 +23,7 @@ namespace K_server.handler {
 					}
 				}
 			} catch (Exception ex) {
-				resp.res_ = "EXCEPTION";
+				resp.res_ = Response.EXCEPTION;
 				resp.msg_ = ex.Message;
 			}
 
@@ -35,8 +35,8 @@ namespace K_server.handler {
 		private void handle_Ex(MyWebServer server, Request_Debug req, HttpListenerContext client, Stream in_stream, Response res) {
 			var user_i = server.users_.find(req.login_);
 			if (user_i == null) {
-				res.res_ = "ERROR";
-				res.msg_ = "user not found";
+				res.res_ = Response.ERROR;
+				res.msg_ = Response.USER_NOT_FOUND;
 
 				return;
 			}
@@ -51,7 +51,7 @@ namespace K_server.handler {
 
 			Log("file size=" + fsize);
 
-			res.res_ = "OK";
+			res.res_ = Response.OK;
 		}
 	}
 }

@@ -23,7 +23,7 @@ namespace K_server.handler {
 				}
 
 			} catch (Exception ex) {
-				resp.res_ = "EXCEPTION";
+				resp.res_ = Response.EXCEPTION;
 				resp.msg_ = ex.Message;
 			}
 
@@ -35,8 +35,8 @@ namespace K_server.handler {
 		private void handle_Ex(MyWebServer server, Request_Upload req, HttpListenerContext client, Stream in_stream, Response res) {
 			var user_i = server.users_.find(req.login_);
 			if (user_i == null) {
-				res.res_ = "ERROR";
-				res.msg_ = "user not found";
+				res.res_ = Response.ERROR;
+				res.msg_ = Response.USER_NOT_FOUND;
 
 				return;
 			}
@@ -46,22 +46,22 @@ namespace K_server.handler {
 			lock (server.job_.item_) {
 				var job_i = server.job_.find_(req.job_.login_, req.job_.uuid_);
 				if (job_i == null) {
-					res.res_ = "ERROR";
-					res.msg_ = "job not found";
+					res.res_ = Response.ERROR;
+					res.msg_ = Response.JOB_NOT_FOUND;
 
 					return;
 				}
 
-				if ((job_i.server_flags_ & 256u) == 0) {
-					res.res_ = "WARNING";
-					res.msg_ = "job is already uploaded";
+				if ((job_i.server_flags_ & Job.FLAG_UPLOAD) == 0) {
+					res.res_ = Response.WARNING;
+					res.msg_ = Response.JOB_IS_ALREADY_UPLOADED;
 
 					return;
 				}
 
 				job_i.server_k_utc_time_ = 0;
 				job_i.server_k_size_     = 0;
-				job_i.server_flags_     &= ~16u;
+				job_i.server_flags_     &= ~Job.FLAG_USE_UPLOADED;
 
 				fname = job_i.server_upload_file_;
 
@@ -76,21 +76,21 @@ namespace K_server.handler {
 			lock (server.job_.item_) {
 				var job_i = server.job_.find_(req.job_.login_, req.job_.uuid_);
 				if (job_i == null) {
-					res.res_ = "ERROR";
-					res.msg_ = "job not found";
+					res.res_ = Response.ERROR;
+					res.msg_ = Response.JOB_NOT_FOUND;
 
 					return;
 				}
 
 				job_i.server_k_utc_time_ = req.k_utc_time_;
 				job_i.server_k_size_     = fsize;
-				job_i.server_flags_     &= ~256u;
-				job_i.server_flags_     |= 16u | 8u;
+				job_i.server_flags_     &= ~Job.FLAG_UPLOAD;
+				job_i.server_flags_     |= Job.FLAG_USE_UPLOADED | Job.FLAG_RESTART;
 
 				server.job_.save_();
 			}
 
-			res.res_ = "OK";
+			res.res_ = Response.OK;
 		}
 	}
 }
