@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 
 using System.IO;
@@ -10,14 +9,9 @@ using System.Xml.Serialization;
 
 using Newtonsoft.Json;
 
-using System.Security.Cryptography;
-
 using System.Windows.Forms;
 
 using common;
-
-using SolverStatus = common.SolverStatus;
-using SolverFlag   = common.SolverFlag;
 
 namespace K_server
 {
@@ -67,10 +61,6 @@ namespace K_server
 						File.Copy(fileName, fileName + ".unread", true);
 					}
 				}
-
-				// A failed or empty Deserialize leaves the cleared list as it was; item_ itself is
-				// never replaced.
-				if (item_ == null) item_ = new List<Job>();
 
 				validate_();
 
@@ -126,18 +116,18 @@ namespace K_server
 
 		private void validate_()
 		{
-			// Only states None and 2 to 4 survive a reload. Unsigned wraparound turns state 0 or 1
-			// into a huge value, for example 1-2u = 4294967295, which is greater than 2, so those
-			// states are also reset to None.
+			// Only WAIT and the finished states NORMAL_T to ERROR survive a reload. Unsigned
+			// wraparound turns RUN into a huge value, 1-2u = 4294967295, so a job that was running
+			// is also reset to WAIT.
 			for (int i=item_.Count-1; i>=0; i--)
 			{
 				var job = item_[i];
 
 				uint uState = job.server_solver_state_;
-				if ((uState != (uint)SolverStatus.None) &&
-					((uState-2u) > 2u))
+				if ((uState != Job.WAIT) &&
+					((uState-Job.NORMAL_T) > (Job.ERROR-Job.NORMAL_T)))
 				{
-					job.server_solver_state_ = (uint)SolverStatus.None;
+					job.server_solver_state_ = Job.WAIT;
 				}
 
 				// Timing and plot counts are runtime values, so they are cleared on every load.
@@ -157,7 +147,7 @@ namespace K_server
 		{
 			try
 			{
-				if ((job.server_flags_ & (uint)SolverFlag.Upload) != 0)
+				if ((job.server_flags_ & Job.FLAG_USE_UPLOADED) != 0)
 				{
 					if (!File.Exists(job.server_upload_file_))
 					{
@@ -233,15 +223,15 @@ namespace K_server
 		{
 			foreach (var job in item_)
 			{
-				if (((uint)SolverFlag.NotQueued & job.server_flags_) == 0)
+				if ((Job.FLAG_PAUSE & job.server_flags_) == 0)
 				{
 					if (job.server_k_utc_time_ != 0)
 					{
-						if (job.server_solver_state_ == (uint)SolverStatus.None)
+						if (job.server_solver_state_ == Job.WAIT)
 						{
 							return job;
 						}
-						else if ((job.server_flags_ & (uint)SolverFlag.IsRunning) != 0)
+						else if ((job.server_flags_ & Job.FLAG_RUN) != 0)
 						{
 							return job;
 						}
@@ -332,15 +322,15 @@ namespace K_server
 			int iLen = 0;
 			foreach (var job in item_)
 			{
-				if (((uint)SolverFlag.NotQueued & job.server_flags_) == 0)
+				if ((Job.FLAG_PAUSE & job.server_flags_) == 0)
 				{
 					if (job.server_k_utc_time_ != 0)
 					{
-						// State 1 counts as queued here, but validate_ resets it to None on
+						// RUN counts as queued here, but validate_ resets it to WAIT on
 						// reload.
-						if ((1u == job.server_solver_state_)
-							|| (job.server_solver_state_ == (uint)SolverStatus.None)
-							|| ((job.server_flags_ & (uint)SolverFlag.IsRunning) != 0))
+						if ((Job.RUN == job.server_solver_state_)
+							|| (job.server_solver_state_ == Job.WAIT)
+							|| ((job.server_flags_ & Job.FLAG_RUN) != 0))
 						{
 							iLen++;
 						}

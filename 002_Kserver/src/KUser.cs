@@ -6,10 +6,7 @@ using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
 
-using System.Security.Cryptography;
-
 using System.Windows.Forms;
-using System.Runtime.InteropServices;
 
 using common;
 

@@ -261,7 +261,7 @@ namespace K_server
 
         static uint    parse_Messag(string workdir)
         {
-            uint    res = (uint)Solver_State.SS_IN_TERM;
+            uint    res = Job.ERROR;
             try {
                 string[]    mess = Directory.GetFiles(workdir, "mes*.");
                 long        max_id;
@@ -278,9 +278,9 @@ namespace K_server
                         if (!ds.Contains("T E R M I N A T I O N")) 
                             continue;
                         if (ds.Contains("E R R O R"))
-                            return (uint)Solver_State.SS_ERR;
+                            return Job.ERROR_T;
                         if (ds.Contains("N O R M A L")) 
-                            return (uint)Solver_State.SS_OK;
+                            return Job.NORMAL_T;
                     }
                 }
             }

@@ -70,8 +70,8 @@ namespace K_server.handler
 
             job.server_k_file_ = Path.Combine(fp, k_file);
             job.server_upload_file_ = Path.ChangeExtension(job.server_k_file_, ".upload");
-            job.server_flags_ |= (uint)Job.Flags.JOB_FLAG_FILE_UPLOADING;
-            job.server_solver_state_ = (uint)Solver_State.SS_UNK;
+            job.server_flags_ |= Job.FLAG_UPLOAD;
+            job.server_solver_state_ = Job.WAIT;
         }
     };
 };

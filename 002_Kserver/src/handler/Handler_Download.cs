@@ -40,7 +40,7 @@ namespace K_server.handler
                     return;
                 }
 
-                if (0 != (job.server_flags_ & (uint)Job.Flags.JOB_FLAG_DELETE_TABLES) &&
+                if (0 != (job.server_flags_ & Job.FLAG_USE_UPLOADED) &&
                     fname == job.server_k_file_
                 ) {
                     // generated file must exist, download temp one...

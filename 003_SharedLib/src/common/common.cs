@@ -31,12 +31,6 @@ namespace common
         public const uint FLAG_MOVE_DOWN = 0x00002000;
         public const uint FLAG_MOVE_DROP = 0x00004000;
 
-        public enum Flags : uint
-        {
-            JOB_FLAG_DELETE_TABLES = FLAG_USE_UPLOADED,
-            JOB_FLAG_FILE_UPLOADING = FLAG_UPLOAD,
-        }
-
         /// <summary>
         /// Compared against file names to mark a local server test job.
         /// </summary>
