@@ -285,10 +285,10 @@ namespace K_client
             }
             execute_Request(req);
         }
-        internal void process_MJ(JobQueue jq, string state, uint flag)
+        internal void process_MJ(JobQueue jq, string rname, uint flag)
         {
             common.Request_MJ req = new common.Request_MJ();
-            req.name_ = state;
+            req.name_ = rname;
             req.job_list_ = jq.get_Jobs_To(flag);
             execute_Request(req);
         }
@@ -473,7 +473,6 @@ namespace K_client
             }
             foreach (string f in Directory.GetFiles(dir, "*.*"))
             {
-                string fname = Path.GetFileName(f).ToLowerInvariant();
                 common.JobFile jf = new common.JobFile();
                 jf.fname_ = f;
                 jf.ftime_ = common.Util.Get_File_Time_UTC(f);

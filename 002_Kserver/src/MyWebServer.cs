@@ -210,19 +210,19 @@ namespace K_server
             long    file_size = Util.read_Long(in_stream);
             if (file_size > 0) {
                 ulong   token = K_server.Instance.token_;
-                int     readed;
+                int     count;
                 long    file_pos = 0;
                 byte[]  buf = new byte[1024 * 1024];
                 using (FileStream fs = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.Read)) {
-                    while ((readed = in_stream.Read(buf, 0, buf.Length)) > 0) {
+                    while ((count = in_stream.Read(buf, 0, buf.Length)) > 0) {
                         //xor crypt
-                        for (int n = 0; n < readed; ++n) {
+                        for (int n = 0; n < count; ++n) {
                             byte    b = (byte)((token >> ((int)((file_pos + n) & 7) * 8)) & 0xff);
                             buf[n] = (byte)(buf[n] ^ b);
                         }
 
-                        fs.Write(buf, 0, readed);
-                        file_pos += readed;
+                        fs.Write(buf, 0, count);
+                        file_pos += count;
                     }
                 }
 

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Security.AccessControl;
 
 /// <summary>
-/// WPF application can only be instantiated once.
+/// The application may run only once.
 /// This class is used to detect multiple instantiation.
 /// </summary>
 public static class SingleApplicationDetector

@@ -81,9 +81,9 @@ namespace K_client.transaction {
 		internal void execute() {
 			// можно останаливать
 			in_thread_ = true;
-			ThreadPool.QueueUserWorkItem(upload_Request, this);
+			ThreadPool.QueueUserWorkItem(download_Files, this);
 		}
-		private void upload_Request(object param) {
+		private void download_Files(object param) {
 			Log("task::start download '" + job_.name_+ "'");
 			var sw = Stopwatch.StartNew();
 			// Query может быть нескольких файлов
@@ -178,7 +178,7 @@ namespace K_client.transaction {
 			web_request.Proxy = null; // avoid about 20 second delay on start query
 			// старт выгрузки
 			using (var ws = web_request.GetRequestStream()) {
-				using (var cs = new LZ4.LZ4Stream(ws, LZ4.LZ4StreamMode.Compress, LZ4.LZ4StreamFlags.IsolateInnerStream, 1048576)) {
+				using (var cs = new LZ4.LZ4Stream(ws, LZ4.LZ4StreamMode.Compress, LZ4.LZ4StreamFlags.IsolateInnerStream, 1024 * 1024)) {
 					Util.write_String(cs, json);
 				}
 			}
@@ -189,8 +189,8 @@ namespace K_client.transaction {
 				web_Read_File_LZ4(web_request, jf, dst, tmp);
 			} 
 			catch(WebException e) {
-				var response1 = e.Response as HttpWebResponse;
-				if (null != response1 && HttpStatusCode.NotFound == response1.StatusCode) {
+				var response = e.Response as HttpWebResponse;
+				if (null != response && HttpStatusCode.NotFound == response.StatusCode) {
 					file_Not_Found(jf);
 					return;
 				}
@@ -224,7 +224,7 @@ namespace K_client.transaction {
 					throw new Exception("respose status = " + response.StatusCode.ToString());
 				}
 				using (var rs = response.GetResponseStream()) {
-					using (var cs = new LZ4.LZ4Stream(rs, LZ4.LZ4StreamMode.Decompress, LZ4.LZ4StreamFlags.IsolateInnerStream, 1048576)) {
+					using (var cs = new LZ4.LZ4Stream(rs, LZ4.LZ4StreamMode.Decompress, LZ4.LZ4StreamFlags.IsolateInnerStream, 1024 * 1024)) {
 						// размер загружаемого файла
 						var sz = Util.read_Long(cs);
 						if(sz != jf.fsize_) {
@@ -236,7 +236,7 @@ namespace K_client.transaction {
 						// файл может уменьшиться
 						long len = 0;
 						using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.Read)) {
-							var data = new byte[4194304];
+							var data = new byte[4 * 1024 * 1024];
 							int n;
 							while (0 < (n = cs.Read(data, 0, data.Length))) {
 								fs.Write(data, 0, n);
@@ -281,7 +281,7 @@ namespace K_client.transaction {
 				long len = 0;
 				try {
 					using (var fd = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.Read)) {
-						var data = new byte[4194304];
+						var data = new byte[4 * 1024 * 1024];
 						int n;
 						while (0 < (n = fs.Read(data, 0, data.Length))) {
 							fd.Write(data, 0, n);

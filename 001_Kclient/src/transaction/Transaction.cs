@@ -69,7 +69,7 @@ namespace K_client.transaction {
 				web_request.Method = "POST";
 				web_request.ContentType = "binary";
 				using (var ws = web_request.GetRequestStream()) {
-					using (var cs = new LZ4.LZ4Stream(ws, LZ4.LZ4StreamMode.Compress, LZ4.LZ4StreamFlags.IsolateInnerStream, 1048576)) {
+					using (var cs = new LZ4.LZ4Stream(ws, LZ4.LZ4StreamMode.Compress, LZ4.LZ4StreamFlags.IsolateInnerStream, 1024 * 1024)) {
 						Util.write_String(cs, json_);
 					}
 				}
@@ -99,7 +99,7 @@ namespace K_client.transaction {
 				web_request.Timeout = 600 * 1000;
 				web_request.Proxy = null; // avoid about 20 second delay on start query
 				using (var ws = web_request.GetRequestStream()) {
-					using (var cs = new LZ4.LZ4Stream(ws, LZ4.LZ4StreamMode.Compress, LZ4.LZ4StreamFlags.IsolateInnerStream, 1048576)) {
+					using (var cs = new LZ4.LZ4Stream(ws, LZ4.LZ4StreamMode.Compress, LZ4.LZ4StreamFlags.IsolateInnerStream, 1024 * 1024)) {
 						Util.write_String(cs, json_);
 						test_Aborted();
 						using (FileStream fs = new FileStream(file_to_upload_, FileMode.Open, FileAccess.Read, FileShare.Read)) {
@@ -109,7 +109,7 @@ namespace K_client.transaction {
 							if (0 < length) {
 								var percent = 0;
 								long pos = 0;
-								var data = new byte[1048576];
+								var data = new byte[1024 * 1024];
 								int n;
 								while (0 < (n = fs.Read(data, 0, data.Length))) {
 									// xor - шифруем файл
@@ -155,7 +155,7 @@ namespace K_client.transaction {
 					throw new Exception("response status = " + response.StatusCode.ToString());
 				}
 				using (var rs = response.GetResponseStream()) {
-					using (var cs = new LZ4.LZ4Stream(rs, LZ4.LZ4StreamMode.Decompress, LZ4.LZ4StreamFlags.IsolateInnerStream, 1048576)) {
+					using (var cs = new LZ4.LZ4Stream(rs, LZ4.LZ4StreamMode.Decompress, LZ4.LZ4StreamFlags.IsolateInnerStream, 1024 * 1024)) {
 						var json = Util.read_String(cs);
 						Log("recv: '" + make_Short(json) + "'");
 						res_ = JsonConvert.DeserializeObject<Response>(json);

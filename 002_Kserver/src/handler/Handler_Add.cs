@@ -53,7 +53,7 @@ namespace K_server.handler
             string  k_file = Path.GetFileName(job.server_k_file_);
             string  jdir = Path.Combine(server.workdir_, user.uid_);
             string  folder = Path.ChangeExtension(k_file, job.uuid_);
-            string  fp = System.IO.Path.Combine(jdir, folder);
+            string  fp = Path.Combine(jdir, folder);
             if (Path.GetDirectoryName(Path.GetFullPath(fp)) != Path.GetFullPath(jdir)) {
                 throw new IOException("job folder '" + folder + "' is not in '" + jdir + "'");
             }

@@ -45,7 +45,7 @@ namespace K_server.handler
                 ) {
                     // generated file must exist, download temp one...
                     fname = Path.ChangeExtension(job.server_k_file_, "temp");
-                    System.IO.File.Copy(job.server_upload_file_, fname, true);
+                    File.Copy(job.server_upload_file_, fname, true);
                 }
             }
 

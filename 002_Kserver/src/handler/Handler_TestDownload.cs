@@ -20,30 +20,30 @@ namespace K_server.handler {
 
 		private void handle_Ex(MyWebServer server, HttpListenerContext client, string args) {
 			var strs = args.Split('&');
-			string fdata_s = "";
+			string fname = "";
 
 			foreach (string str in strs) {
 				var s2 = str.Split('=');
 
 				if (s2.Length == 2 && s2[0] == "file") {
-					fdata_s = s2[1];
+					fname = s2[1];
 					break;
 				}
 			}
 
-			fdata_s = Path.Combine(server.workdir_, fdata_s);
-			Log("fname='" + fdata_s + "'");
+			fname = Path.Combine(server.workdir_, fname);
+			Log("fname='" + fname + "'");
 
-			if (!is_Inside(server.workdir_, fdata_s) || !File.Exists(fdata_s)) {
+			if (!is_Inside(server.workdir_, fname) || !File.Exists(fname)) {
 				client.Response.StatusCode = 404;
 				return;
 			}
 
 			var st = Stopwatch.StartNew();
 
-			MyWebServer.upload_File_LZ4(fdata_s, client.Response);
+			MyWebServer.upload_File_LZ4(fname, client.Response);
 
-			Log("write " + fdata_s + " in " + (st.ElapsedMilliseconds * 0.001) + "s");
+			Log("write " + fname + " in " + (st.ElapsedMilliseconds * 0.001) + "s");
 		}
 
 		private static bool is_Inside(string dir, string path) {
