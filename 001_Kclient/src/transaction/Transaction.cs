@@ -40,14 +40,14 @@ namespace K_client.transaction {
 		public void execute() {
 			json_ = JsonConvert.SerializeObject(req_);
 			file_to_upload_ = null;
-			if (null != req_ as Request_Upload) {
-				var ru = req_ as Request_Upload;
+			var ru = req_ as Request_Upload;
+			if (null != ru) {
 				var job = ru.job_;
 				file_to_upload_ = job.k_file_; // from request
 				ru.retries_ = MAX_RETRIES;
 			}
-			if (null != req_ as Request_Debug) {
-				var rd = req_ as Request_Debug;
+			var rd = req_ as Request_Debug;
+			if (null != rd) {
 				rd.retries_ = MAX_RETRIES;
 				if (rd.name_ == Request_Common.TEST_UPLOAD) {
 					file_to_upload_ = rd.file_name_; // from request
