@@ -365,8 +365,8 @@ namespace K_client
         }
         internal void query_Download_Job(common.Job job)
         {
-            // Only one query is sent per call, in the order k-file, messages, results; the caller must call
-            // again for the flags that remain.
+            // Only one query is sent per call, in the order k-file, messages, results; the caller
+            // must call again for the flags that remain.
             if ((job.client_flags_ & common.Job.FLAG_QUERY_K) != 0)
             {
                 process_SJ(job, common.Request_Common.QUERY_K, common.Job.FLAG_QUERY_K);
