@@ -52,6 +52,13 @@ namespace Tests
             var window = K_server.K_server.Instance;
             window.Invoke(new Action(window.start_Server));
             Window = window;
+            // at the end of the run the windows close as a user quits them, so that unloading the
+            // test domain aborts no window thread in the middle of its work
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => On(() => {
+                if (K_client.K_client.Instance != null)
+                    K_client.K_client.Instance.Close();
+                Window.Close();
+            });
         }
 
         public static void On(Action a) { Window.Invoke(a); }
