@@ -15,18 +15,18 @@ namespace Tests
         public void Two_queued_jobs_run_one_after_the_other_to_normal_termination()
         {
             Login("run");
-            var a = Run_Job("run", Deck("long.k", 8.0));
+            var a = Run_Job("run", Deck("long.k", 15.0));
             var b = Run_Job("run", Deck("short.k", 0.5));
             // the solver's start clears the boost that a refresh not by the timer asks for
             Wait("run", a.uuid_, j => j.server_solver_state_ == Job.RUN);
             Call("refresh", new Request_Common { login_ = "run" });
             var ja = Wait("run", a.uuid_, j => j.server_time_to_complete_ > 0);
             Assert.Equal(Job.RUN, ja.server_solver_state_);
-            Assert.InRange(ja.server_d3plot_count_, 1, 80);
+            Assert.InRange(ja.server_d3plot_count_, 1, 150);
             Assert.Equal(Job.WAIT, Find("run", b.uuid_).server_solver_state_);
             ja = Wait("run", a.uuid_, Ended);
             Assert.Equal(Job.NORMAL_T, ja.server_solver_state_);
-            Assert.Equal(81, ja.server_d3plot_count_);
+            Assert.Equal(151, ja.server_d3plot_count_);
             var jb = Wait("run", b.uuid_, Ended);
             Assert.Equal(Job.NORMAL_T, jb.server_solver_state_);
             Assert.Equal(6, jb.server_d3plot_count_);
