@@ -16,9 +16,10 @@ namespace Tests
         {
             Login("run");
             var a = Run_Job("run", Deck("long.k", 15.0));
-            var b = Run_Job("run", Deck("short.k", 0.5));
-            // the solver's start clears the boost that a refresh not by the timer asks for
+            // a job added with order 0 goes to the front, and the solver's start clears the boost
+            // that a refresh not by the timer asks for: both wait until the first job runs
             Wait("run", a.uuid_, j => j.server_solver_state_ == Job.RUN);
+            var b = Run_Job("run", Deck("short.k", 0.5));
             Call("refresh", new Request_Common { login_ = "run" });
             var ja = Wait("run", a.uuid_, j => j.server_time_to_complete_ > 0);
             Assert.Equal(Job.RUN, ja.server_solver_state_);
